@@ -1,0 +1,16 @@
+using HarmonyLib;
+using Sirenix.Serialization;
+using System.Reflection.Emit;
+using UnityEngine;
+
+namespace QuateLor.TABSSimp
+{
+    /// <summary>
+    /// Members take the values 0 and 1 in declaration order.
+    /// </summary>
+    public enum ClothingType
+    {
+        Static,
+        Skinned
+    }
+}

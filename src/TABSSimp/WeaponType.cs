@@ -1,0 +1,11 @@
+namespace QuateLor.TABSSimp
+{
+    /// <summary>
+    /// Members take the values 0 and 1 in declaration order.
+    /// </summary>
+    public enum WeaponType
+    {
+        Melee,
+        Ranged
+    }
+}
