@@ -32,6 +32,7 @@ namespace QuateLor
                 || name.StartsWith("Mono.", StringComparison.Ordinal)
                 || name.StartsWith("BepInEx.", StringComparison.Ordinal)
                 || name.StartsWith("MonoMod.", StringComparison.Ordinal)
+                || name.StartsWith("0Harmony", StringComparison.Ordinal)
                 || name.StartsWith("Harmony", StringComparison.Ordinal);
         }
 

@@ -121,12 +121,11 @@ namespace QuateLor
             }
         }
 
-        private static void Prefix(
-            Object __0,
-            ref bool __runOriginal)
+        private static bool Prefix(
+            Object __0)
         {
-            // The policy may set __runOriginal to false to cancel the destroy.
-            DalsaZoFinalMethodPolicy.Apply(__0, ref __runOriginal);
+            // The policy answers false to cancel the destroy.
+            return DalsaZoFinalMethodPolicy.Allows(__0);
         }
     }
 

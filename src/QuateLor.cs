@@ -15,14 +15,14 @@ using UnityEngine;
 [HarmonyPriority(Priority.Last)]
 static class DalsaZoSetActivePatch
 {
-    static void Prefix(UnityEngine.GameObject __instance, bool __0, ref bool __runOriginal)
+    static bool Prefix(UnityEngine.GameObject __instance, bool __0)
     {
         // Only deactivation is filtered; SetActive(true) always goes through. __0 is the bool
         // argument of SetActive.
         if (__0)
-            return;
+            return true;
 
-        QuateLor.DalsaZoFinalMethodPolicy.Apply(__instance, ref __runOriginal);
+        return QuateLor.DalsaZoFinalMethodPolicy.Allows(__instance);
     }
 }
 
@@ -841,8 +841,10 @@ public class DalsaZoAttack :
 public class DalsaZoBaseVisibility :
     UnityEngine.MonoBehaviour
 {
+    [SerializeField]
     Transform customVisualRoot;
 
+    [SerializeField]
     Renderer[] baseRenderers;
 
     public void Initialize(
@@ -934,6 +936,18 @@ public class DalsaZoBaseVisibility :
             // Outside the window, runOriginal is left as earlier prefixes set it.
             if (DalsaZoAttack.ForceRemovalWindow)
                 runOriginal = true;
+        }
+
+        /// <summary>
+        /// The policy's answer for a prefix. Harmony 2.4.3 cannot pass __runOriginal by reference,
+        /// and it runs such a prefix only while the original is still to run, so the policy starts
+        /// from true.
+        /// </summary>
+        public static bool Allows(UnityEngine.Object target)
+        {
+            bool runOriginal = true;
+            Apply(target, ref runOriginal);
+            return runOriginal;
         }
     }
 
@@ -1382,9 +1396,9 @@ static class DalsaZoDiePolicyPatch
     /// This shares the same policy as SetActive, so protected units survive Die even when DalsaZo
     /// calls it.
     /// </summary>
-    static void Prefix(HealthHandler __instance, ref bool __runOriginal)
+    static bool Prefix(HealthHandler __instance)
     {
-        DalsaZoFinalMethodPolicy.Apply(__instance, ref __runOriginal);
+        return DalsaZoFinalMethodPolicy.Allows(__instance);
     }
 }
 #endregion // AppliedPatches

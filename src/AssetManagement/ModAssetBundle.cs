@@ -43,4 +43,15 @@ namespace QuateLor.AssetManagement
             this.data = data;
         }
     }
+
+    [Serializable]
+    public sealed class AudioAsset
+    {
+        public string name;
+        /// <summary>
+        /// The file extension with its dot, such as ".wav".
+        /// </summary>
+        public string extension;
+        public byte[] data;
+    }
 }

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Sirenix.Serialization;
 using System.Reflection.Emit;
 using UnityEngine;
 
