@@ -36,9 +36,10 @@ namespace QuateLor.Tests
             StartLog = string.Join("\n", Log);
         }
 
+        /// <summary>The newest: each QuateLorMain made registers a DalsaZo of its own.</summary>
         public static UnitBlueprint DalsaZo
         {
-            get { return ContentDatabase.FindFaction("DalsaZo Mythos").Units.Single(u => u.Name == "DalsaZo"); }
+            get { return ContentDatabase.Factions.Last(f => f.Name == "DalsaZo Mythos").Units.Single(u => u.Name == "DalsaZo"); }
         }
 
         public static UnitBlueprint Stock(string name) { return ContentDatabase.DefaultFaction.Units.Single(u => u.Name == name); }
