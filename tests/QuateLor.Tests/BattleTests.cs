@@ -54,6 +54,8 @@ namespace QuateLor.Tests
             Game.NewBattle();
             Unit red = Game.Spawn(Game.Stock("Archer"), Team.Red);
             Behaviour otherMods = (Behaviour)red.gameObject.AddComponent(Game.OtherMod.GetType("OtherMod.OtherModBehaviour"));
+            Behaviour offAlready = (Behaviour)red.gameObject.AddComponent(Game.OtherMod.GetType("OtherMod.OtherModBehaviour"));
+            offAlready.enabled = false;
             UpdateProbe probe = new GameObject("Probe").AddComponent<UpdateProbe>();
             MonoBatchService batch = ServiceLocator.GetService<MonoBatchService>();
             Game.Battle("Peasant");
@@ -73,9 +75,39 @@ namespace QuateLor.Tests
             EngineLoop.Step(KeyCode.Tab);
             Assert.Contains("FULL GAME LOOP RESTORED!", Game.Logged);
             Assert.True(otherMods.enabled);
+            Assert.False(offAlready.enabled);
             Assert.Equal(1f, Time.timeScale);
             EngineLoop.Step();
             Assert.Equal(updates + 1, probe.updates);
+        }
+
+        [Fact]
+        public void TheVictorySoundIsTheBestScoringOneOrNone()
+        {
+            string[][] banks = { new[] { "UI", "click", "Battle", "win_horn" }, new[] { "Battle", "hit" } };
+            foreach (string[] bank in banks)
+            {
+                Game.NewBattle();
+                SoundPlayer player = ServiceLocator.GetService<SoundPlayer>();
+                player.soundBank.Categories = Enumerable.Range(0, bank.Length / 2).Select(i => new SoundBankCategory
+                {
+                    categoryName = bank[2 * i],
+                    soundEffects = new[] { new SoundEffectInstance { soundRef = bank[2 * i + 1] } }
+                }).ToArray();
+                Game.Battle();
+                Assert.Equal(bank.Length == 4 ? new[] { "Battle/win_horn" } : new string[0], player.played);
+            }
+            Assert.Contains("No victory sound found", Game.Logged);
+        }
+
+        [Fact]
+        public void WorldDestructionIsRefusedOutsideTheRemovalWindow()
+        {
+            Game.NewBattle();
+            DalsaZoWorldDestruction.DestroyActiveScene();
+            EngineLoop.Step();
+            Assert.Contains("World destruction rejected", Game.Logged);
+            Assert.Equal(5, GameObject.FindObjectsOfType<Transform>().Single(t => t.name == "Map").childCount);
         }
 
         [Fact]
