@@ -362,12 +362,6 @@ namespace UnityEngine
 
         internal static Object Clone(Object original, Transform parent, bool worldPositionStays)
         {
-            if (original is Component component)
-            {
-                GameObject copy = (GameObject)Clone(component.gameObject, parent, worldPositionStays);
-                return copy.components[component.gameObject.components.IndexOf(component)];
-            }
-
             Dictionary<Object, Object> map = new Dictionary<Object, Object>();
             if (!(original is GameObject source))
             {

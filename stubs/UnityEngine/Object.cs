@@ -62,7 +62,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = (T)Engine.Clone(original, null, false);
-            Transform t = ((copy as GameObject) ?? (copy as Component).gameObject).transform;
+            Transform t = ((GameObject)(Object)copy).transform;
             t.m_LocalPosition = position;
             t.m_LocalRotation = rotation;
             return copy;
