@@ -20,13 +20,14 @@ namespace QuateLor.Tests
         public void DalsaZoWipesOutBlueAtBattleStartAndPausesUntilPlacement()
         {
             Game.NewBattle();
-            Unit[] blue = { Game.Spawn(Game.Stock("Peasant"), Team.Blue, 5f), Game.Spawn(Game.Stock("Knight"), Team.Blue, 6f) };
+            Unit[] blue = { Game.Spawn(Game.Stock("Peasant"), Team.Blue, 5f), Game.Spawn(Game.Stock("Knight"), Team.Blue, 6f), Game.Spawn(Game.Stock("Knight"), Team.Blue, 7f) };
             GameObject[] blueObjects = blue.Select(u => u.gameObject).ToArray();
             Unit dalsaZo = Game.Battle();
             EngineLoop.Step();
 
-            Assert.Contains("ENEMY ELIMINATION STARTED. Targets: 2", Game.Logged);
-            Assert.Contains("Processed=2, DieFailures=0, CleanupFailures=0", Game.Logged);
+            Assert.Contains("ENEMY ELIMINATION STARTED. Targets: 3", Game.Logged);
+            Assert.Contains("Processed=3, DieFailures=0, CleanupFailures=0", Game.Logged);
+            Assert.Single(Game.Log, l => l.Contains("UNIT TYPE PERMANENTLY BLOCKED: Knight"));
             Assert.All(blue, u => Assert.True(u.dead && u.data.Dead && u.data.muscleControl == 0f));
             Assert.All(blueObjects, go => Assert.True(go == null));
             Assert.Empty(Game.Teams.GetTeamUnits(Team.Blue));
@@ -121,6 +122,15 @@ namespace QuateLor.Tests
             Assert.Empty(spawned);
             Assert.Null(unit);
             Assert.NotNull(Game.Spawn(Game.Stock("Archer"), Team.Blue));
+        }
+
+        [Fact]
+        public void AFailedSpawnStillLeavesTheSpawnContext()
+        {
+            Game.NewBattle();
+            UnitBlueprint broken = ScriptableObject.CreateInstance<UnitBlueprint>();
+            Assert.ThrowsAny<System.Exception>(() => Game.Spawn(broken, Team.Blue));
+            Assert.Null(DalsaZoSpawnContext.Current);
         }
 
         [Fact]
