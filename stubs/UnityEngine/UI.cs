@@ -124,7 +124,6 @@ namespace UnityEngine.UI
 
         public bool interactable { get; set; } = true;
         public Navigation navigation { get; set; }
-        public Graphic targetGraphic { get { return m_TargetGraphic; } set { m_TargetGraphic = value; } }
         public Image image { get { return m_TargetGraphic as Image; } set { m_TargetGraphic = value; } }
     }
 
