@@ -179,7 +179,9 @@ namespace QuateLor
 
             Debug.Log(
                 "[QuateLor] Visual bounds: "
-                + dalsaZoVisualRenderer.bounds
+                + (dalsaZoVisualRenderer != null
+                    ? dalsaZoVisualRenderer.bounds.ToString()
+                    : "none")
             );
 
             Debug.Log(

@@ -60,10 +60,15 @@ namespace QuateLor.AssetManagement
             foreach (AudioAsset asset in assets)
             {
                 if (asset == null ||
-                    string.IsNullOrEmpty(asset.name) ||
-                    asset.data == null ||
-                    asset.data.Length == 0)
+                    string.IsNullOrEmpty(asset.name))
                     continue;
+
+                if (asset.data == null ||
+                    asset.data.Length == 0)
+                {
+                    failed.Add(asset.name);
+                    continue;
+                }
 
                 string extension = asset.extension.ToLowerInvariant();
                 AudioType audioType = GetAudioType(extension);

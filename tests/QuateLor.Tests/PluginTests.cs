@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
@@ -45,6 +46,19 @@ namespace QuateLor.Tests
             int prefixes = Harmony.GetPatchInfo(die).Prefixes.Count;
             new QuateLorMain();
             Assert.Equal(prefixes, Harmony.GetPatchInfo(die).Prefixes.Count);
+
+            // A model whose renderer sits on a child leaves the unit its stock base, and the start goes on.
+            var models = (Dictionary<string, GameObject>)typeof(AssetImporter)
+                .GetField("models", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            GameObject model = models["DalsaZo_Blockout8"], parted = new GameObject("Parted");
+            new GameObject("Mesh").AddComponent<MeshRenderer>().transform.SetParent(parted.transform, false);
+            models["DalsaZo_Blockout8"] = parted;
+            try { new QuateLorMain(); }
+            finally { models["DalsaZo_Blockout8"] = model; }
+            Assert.Same(ContentDatabase.DefaultUnit.UnitBase, Game.DalsaZo.UnitBase);
+            Assert.Contains("Visual has no MeshFilter or MeshRenderer!", Game.Logged);
+            ContentDatabase.Units.Remove(Game.DalsaZo);
+            ContentDatabase.Factions.RemoveAt(ContentDatabase.Factions.Count - 1);
             var applied = Harmony.GetAllPatchedMethods().SelectMany(m =>
             {
                 Patches p = Harmony.GetPatchInfo(m);
